@@ -19,6 +19,17 @@ namespace AnissaMod.Tests
     {
         public static readonly string Log;
         private readonly List<GameObject> spawned = new();
+        /// <summary>
+        /// Each hit's victim and damage as dealt, before the plug-in's hook scales it.
+        /// </summary>
+        protected readonly List<(HealthComponent victim, float damage, DamageInfo info)> hits = new();
+
+        protected Arena() => On.RoR2.HealthComponent.TakeDamage += Record;
+        private void Record(On.RoR2.HealthComponent.orig_TakeDamage orig, HealthComponent self, DamageInfo info)
+        {
+            hits.Add((self, info.damage, info));
+            orig(self, info);
+        }
 
         static Arena()
         {
@@ -50,11 +61,17 @@ namespace AnissaMod.Tests
             return g.GetComponent<CharacterBody>();
         }
 
-        protected static void Run(float seconds)
+        protected static void Run(float seconds = 0.02f)
         {
             for (float t = 0f; t < seconds; t += Time.fixedDeltaTime) PlayerLoop.Step();
         }
 
-        public void Dispose() => spawned.ForEach(UnityEngine.Object.Destroy);
+        protected float[] Damage(CharacterBody victim) => hits.Where(h => h.victim == victim.healthComponent).Select(h => h.damage).ToArray();
+
+        public void Dispose()
+        {
+            On.RoR2.HealthComponent.TakeDamage -= Record;
+            spawned.ForEach(UnityEngine.Object.Destroy);
+        }
     }
 }
