@@ -12,7 +12,6 @@ namespace BepInEx
         public BepInDependency(string guid) { }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public BepInPlugin(string guid, string name, string version) { }

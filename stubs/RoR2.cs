@@ -105,7 +105,7 @@ namespace RoR2
         public string baseNameToken, subtitleNameToken;
         public Color bodyColor;
         public float baseMaxHealth, levelMaxHealth, baseDamage, levelDamage, baseArmor, baseRegen, baseMoveSpeed;
-        public float maxHealth, damage, armor, moveSpeed, attackSpeed = 1f, crit;
+        public float damage, armor, moveSpeed, attackSpeed = 1f, crit;
         private Dictionary<BuffIndex, int> buffs;
         private List<(BuffDef def, float left)> timed;
 
@@ -121,11 +121,10 @@ namespace RoR2
         // Stats at level 1, from the base fields.
         private void Start()
         {
-            maxHealth = baseMaxHealth;
             damage = baseDamage;
             armor = baseArmor;
             moveSpeed = baseMoveSpeed;
-            healthComponent.health = maxHealth;
+            healthComponent.health = baseMaxHealth;
         }
 
         private void FixedUpdate()
@@ -173,7 +172,6 @@ namespace RoR2
                 attackerBody = info.attacker ? info.attacker.GetComponent<CharacterBody>() : null,
                 damageInfo = info,
                 victim = this,
-                damageDealt = dealt,
             }, !alive);
         }
     }
@@ -334,7 +332,6 @@ namespace RoR2
         public CharacterBody attackerBody;
         public DamageInfo damageInfo;
         public HealthComponent victim;
-        public float damageDealt;
     }
 
     public class GlobalEventManager

@@ -110,8 +110,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
     }
 
     public struct Rect
@@ -188,7 +187,7 @@ namespace UnityEngine
         public static float value => (float)rng.NextDouble();
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Collide }
 
     public static class Physics
     {

@@ -10,9 +10,7 @@ namespace Jalrorix
     // Base of the fighter's attack states: facing, placement, animation, sound and area hits.
     public abstract class FState : BaseState
     {
-        /// <summary>
-        /// Flat facing.
-        /// </summary>
+        // Flat facing.
         protected Vector3 Fwd
         {
             get
@@ -23,9 +21,7 @@ namespace Jalrorix
             }
         }
 
-        /// <summary>
-        /// A point ahead of and above the body's feet.
-        /// </summary>
+        // A point ahead of and above the body's feet.
         protected Vector3 Front(float ahead, float up) => characterBody.footPosition + Fwd * ahead + Vector3.up * up;
 
         protected void PlayFull(string anim, float duration) =>
@@ -37,10 +33,8 @@ namespace Jalrorix
         protected void Shake(Vector3 at, float amplitude, float duration, float radius) =>
             ShakeEmitter.CreateSimpleShakeEmitter(at, new Wave { amplitude = amplitude, frequency = 30f }, duration, radius, true);
 
-        /// <summary>
-        /// Server only: hits each live enemy with a hurtbox in the sphere, not already in once, for
-        /// damageStat × coef, pushed away from center (or by force). Returns those this call hit.
-        /// </summary>
+        // Server only: hits each live enemy with a hurtbox in the sphere, not already in once, for
+        // damageStat × coef, pushed away from center (or by force). Returns those this call hit.
         protected List<HealthComponent> Area(Vector3 center, float radius, float coef, DamageSource source, float push,
             DamageType type = DamageType.Generic, GameObject effect = null, HashSet<HealthComponent> once = null,
             Func<HurtBox, Vector3> force = null)

@@ -26,15 +26,11 @@ namespace Jalrorix
 
         private static readonly List<(BuffDef buff, Action<CharacterBody> onReceive)> signals = new List<(BuffDef, Action<CharacterBody>)>();
 
-        /// <summary>
-        /// Token prefix of every text, e.g. ANISSA_NAME.
-        /// </summary>
+        // Token prefix of every text, e.g. ANISSA_NAME.
         private string Token => Name.ToUpperInvariant();
 
-        /// <summary>
-        /// Clones the game's base survivor body as this fighter's and registers it with a survivor;
-        /// false, registering nothing, when the base body is missing. dir is the plug-in's folder.
-        /// </summary>
+        // Clones the game's base survivor body as this fighter's and registers it with a survivor;
+        // false, registering nothing, when the base body is missing. dir is the plug-in's folder.
         public bool Init(string dir)
         {
             const string basePath = "Prefabs/CharacterBodies/CommandoBody";
@@ -90,10 +86,8 @@ namespace Jalrorix
             return d;
         }
 
-        /// <summary>
-        /// A hidden, stackable buff that carries a message from the server to the peer that
-        /// controls the body; onReceive runs there once a stack.
-        /// </summary>
+        // A hidden, stackable buff that carries a message from the server to the peer that
+        // controls the body; onReceive runs there once a stack.
         public static BuffDef Signal(string name, Action<CharacterBody> onReceive)
         {
             BuffDef d = Buff(name, new Color(1f, 1f, 1f), true, false, null);
@@ -117,10 +111,8 @@ namespace Jalrorix
             LanguageAPI.Add(Token + "_PASSIVE_DESCRIPTION", desc);
         }
 
-        /// <summary>
-        /// Puts a new skill, in a family of its own, into the body's PRIMARY, SECONDARY, UTILITY or
-        /// SPECIAL slot.
-        /// </summary>
+        // Puts a new skill, in a family of its own, into the body's PRIMARY, SECONDARY, UTILITY or
+        // SPECIAL slot.
         public T Skill<T>(string slot, string name, string desc, Type state, string machine, float cooldown,
             InterruptPriority priority, Sprite icon, int stock) where T : SkillDef
         {
@@ -152,9 +144,7 @@ namespace Jalrorix
         public bool Is(CharacterBody b) =>
             b && b.healthComponent && b.healthComponent.alive && b.baseNameToken == Token + "_NAME";
 
-        /// <summary>
-        /// WinAudio has no position, so only the locally controlled fighter is heard.
-        /// </summary>
+        // WinAudio has no position, so only the locally controlled fighter is heard.
         public void Sfx(GameObject go, string group, float gain)
         {
             if (Local(go)) WinAudio.Sfx(group, gain);
@@ -171,10 +161,8 @@ namespace Jalrorix
             return Is(b) && b.hasEffectiveAuthority;
         }
 
-        /// <summary>
-        /// On the body: runs each signal's onReceive on the peer with authority, once for each stack
-        /// it newly sees.
-        /// </summary>
+        // On the body: runs each signal's onReceive on the peer with authority, once for each stack
+        // it newly sees.
         private class SignalReceiver : MonoBehaviour
         {
             private CharacterBody body;

@@ -6,9 +6,7 @@ namespace Jalrorix
     // Writes a fighter's tuning into the body's base-stat fields, found by name through reflection.
     public static class Stat
     {
-        /// <summary>
-        /// True when every field was found.
-        /// </summary>
+        // True when every field was found.
         public static bool Ok;
 
         internal static void Write(CharacterBody body, Fighter f)

@@ -19,9 +19,7 @@ namespace AnissaMod.Tests
     {
         public static readonly string Log;
         private readonly List<GameObject> spawned = new();
-        /// <summary>
-        /// Each hit's victim and damage as dealt, before the plug-in's hook scales it.
-        /// </summary>
+        // Each hit's victim and damage before the plug-in's hook scales it.
         protected readonly List<(HealthComponent victim, float damage, DamageInfo info)> hits = new();
 
         protected Arena() => On.RoR2.HealthComponent.TakeDamage += Record;

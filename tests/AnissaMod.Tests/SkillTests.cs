@@ -89,7 +89,6 @@ namespace AnissaMod.Tests
         public void StatesReadBackWhatTheyWrite()
         {
             CharacterBody e = Enemy(new Vector3(0f, 0f, 5f));
-            Run();
             var barrage = new Barrage();
             barrage.SetStep(3);
             Assert.Equal(3, Field(RoundTrip(barrage, new Barrage()), "step"));
