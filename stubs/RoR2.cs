@@ -371,7 +371,7 @@ namespace RoR2
         public void RefreshCandidates()
         {
             float Angle(HurtBox h) => Vector3.Angle(searchDirection, h.transform.position - searchOrigin);
-            candidates = GameObject.live.Where(g => g).SelectMany(g => g.GetComponents<HurtBox>())
+            candidates = GameObject.live.SelectMany(g => g.GetComponents<HurtBox>())
                 .Where(h => h.healthComponent.alive && teamMaskFilter.HasTeam(h.GetComponent<TeamComponent>().teamIndex)
                     && Vector3.Distance(h.transform.position, searchOrigin) <= maxDistanceFilter && Angle(h) <= maxAngleFilter)
                 .OrderBy(h => sortMode == SortMode.Angle ? Angle(h) : 0f).ToList();

@@ -15,7 +15,11 @@ namespace UnityEngine
         internal bool destroyed;
         // False once destroyed; a component also once its object is.
         public static implicit operator bool(Object o) => o != null && !o.destroyed && (!(o is Component c) || c.gameObject);
-        public static void Destroy(Object o) => o.destroyed = true;
+        public static void Destroy(Object o)
+        {
+            o.destroyed = true;
+            if (o is GameObject g) GameObject.live.Remove(g);
+        }
 
         // A live copy: Awake runs on each of its components.
         public static GameObject Instantiate(GameObject original)
@@ -55,7 +59,7 @@ namespace UnityEngine
             return c;
         }
 
-        internal static GameObject Find(uint id) => live.FirstOrDefault(g => g && g.id == id);
+        internal static GameObject Find(uint id) => live.FirstOrDefault(g => g.id == id);
 
         // Copies the object and its components; references between them point at the copy.
         internal GameObject Copy(bool isLive)
@@ -193,7 +197,7 @@ namespace UnityEngine
     {
         // Colliders of live objects whose sphere meets this one; layers are not modelled.
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction query) =>
-            GameObject.live.Where(g => g).SelectMany(g => g.GetComponents<Collider>())
+            GameObject.live.SelectMany(g => g.GetComponents<Collider>())
                 .Where(c => Vector3.Distance(c.transform.position, position) <= radius + c.radius).ToArray();
     }
 }
