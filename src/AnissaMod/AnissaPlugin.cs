@@ -100,7 +100,9 @@ namespace AnissaMod
                     CharacterBody a = info.attacker.GetComponent<CharacterBody>();
                     if (f.Is(a))
                     {
-                        int stacks = a.GetBuffCount(Pursuit);
+                        // Stacks count only on the target they were built on.
+                        var p = a.GetComponent<Pursuer>();
+                        int stacks = p && p.target == self ? a.GetBuffCount(Pursuit) : 0;
                         info.damage *= 1f + 0.03f * stacks;
                         float armor = self.body ? self.body.armor : 0f;
                         // Zero or negative armor gets no bonus.
@@ -136,7 +138,7 @@ namespace AnissaMod
     // Relentless Pursuit: stacks follow consecutive hits on the same HealthComponent
     public class Pursuer : MonoBehaviour
     {
-        private HealthComponent target;
+        internal HealthComponent target;
         private float since;
         private int stacks;
         private CharacterBody body;

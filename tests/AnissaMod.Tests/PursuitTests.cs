@@ -50,9 +50,12 @@ namespace AnissaMod.Tests
             armored.baseArmor = 50f;
             Run();
             for (int s = 0; s <= 8; s++) Assert.Equal(100f * (1f + 0.03f * s), Hit(plain), 2);
+            // A new target starts with no bonus.
+            Assert.Equal(100f * 100f / 150f, Hit(armored), 2);
+            for (int s = 1; s < 8; s++) Hit(armored);
             Assert.Equal(124f * 100f / (100f + 0.9f * 50f), Hit(armored), 2);
             marked.AddTimedBuff(AnissaPlugin.Mark, 3f);
-            Assert.Equal(103f * 1.15f, Hit(marked), 2);
+            Assert.Equal(115f, Hit(marked), 2);
             Assert.Equal(100f, Hit(marked, 1f, 100f, plain), 2);
         }
     }
