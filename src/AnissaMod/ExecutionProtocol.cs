@@ -1,5 +1,6 @@
 using EntityStates;
 using RoR2;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using Jalrorix;
@@ -43,7 +44,7 @@ namespace AnissaMod
                 };
                 search.RefreshCandidates();
                 search.FilterOutGameObject(gameObject);
-                target = System.Linq.Enumerable.FirstOrDefault(search.GetResults());
+                target = search.GetResults().FirstOrDefault();
                 if (characterMotor) characterMotor.Motor.ForceUnground(0.1f);
             }
             else target = targetRef.ResolveHurtBox();
