@@ -48,8 +48,7 @@ namespace AnissaMod
             if (!hit && fixedAge >= duration * 0.35f)
             {
                 hit = true;
-                Area(Front(1.6f, 1f), 2.3f, Coef[step], DamageSource.Primary, step == 4 ? 0f : 300f,
-                    DamageType.Generic, null, null, null);
+                Area(Front(1.6f, 1f), 2.3f, Coef[step], DamageSource.Primary, step == 4 ? 0f : 300f);
             }
             if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();
         }
@@ -108,7 +107,7 @@ namespace AnissaMod
                 // 38 m/s over 0.4s gives about 15.2m.
                 if (isAuthority && characterMotor) characterMotor.velocity = dir * Speed;
                 foreach (var h in Area(characterBody.corePosition + dir, 2.6f, 3.5f,
-                    DamageSource.Secondary, 600f, DamageType.Generic, null, once, null))
+                    DamageSource.Secondary, 600f, once: once))
                 {
                     // Every health component Area returns this tick gets the 3s mark.
                     if (h.body) h.body.AddTimedBuff(AnissaPlugin.Mark, 3f);
